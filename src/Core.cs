@@ -367,4 +367,35 @@ namespace GxSetup {
             return Run(code, null, null, step);
         }
     }
+
+    /// <summary>
+    /// An error whose message is meant for the user, shown as it is.
+    /// </summary>
+    internal class UserError : Exception {
+        public UserError(string message) : base(message) { }
+    }
+
+    // .NET Framework 4.8 has neither Ed25519 nor AES-GCM, so both are handed on to BouncyCastle.
+    internal static class Ed25519 {
+        public static Org.BouncyCastle.Crypto.AsymmetricKeyParameter FromSpki(string spki) {
+            return Org.BouncyCastle.Security.PublicKeyFactory.CreateKey(Convert.FromBase64String(spki));
+        }
+        public static bool Verify(Org.BouncyCastle.Crypto.AsymmetricKeyParameter publicKey, byte[] message, byte[] signature) {
+            var v = new Org.BouncyCastle.Crypto.Signers.Ed25519Signer();
+            v.Init(false, publicKey); v.BlockUpdate(message, 0, message.Length);
+            return v.VerifySignature(signature);
+        }
+    }
+    internal static class Gcm {
+        // Throws when the tag does not match.
+        public static byte[] Decrypt(byte[] key, byte[] iv, byte[] data, int offset, int length, byte[] tag) {
+            var c = new Org.BouncyCastle.Crypto.Modes.GcmBlockCipher(new Org.BouncyCastle.Crypto.Engines.AesEngine());
+            c.Init(false, new Org.BouncyCastle.Crypto.Parameters.AeadParameters(new Org.BouncyCastle.Crypto.Parameters.KeyParameter(key), 128, iv));
+            var plain = new byte[length];
+            int n = c.ProcessBytes(data, offset, length, plain, 0);
+            n += c.ProcessBytes(tag, 0, tag.Length, plain, n);
+            c.DoFinal(plain, n);
+            return plain;
+        }
+    }
 }

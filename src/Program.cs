@@ -12,6 +12,14 @@ namespace GxSetup
             // argument. The next flag can itself be taken as the value.
             Func<string, string> val = delegate(string n) { int i = argList.FindIndex(delegate(string x) { return x.Equals(n, StringComparison.OrdinalIgnoreCase); }); return i < 0 || i + 1 >= argList.Count ? null : argList[i + 1]; };
             Func<string, bool> has = delegate(string n) { return argList.Any(delegate(string x) { return x.Equals(n, StringComparison.OrdinalIgnoreCase); }); };
+            string srv = val("/server");
+            if (srv != null)
+            {
+                // A server override must point at a loopback address; any other value ends the
+                // run with code 2, like a missing test folder.
+                if (!srv.StartsWith("http://127.0.0.1:") && !srv.StartsWith("http://localhost:")) return 2;
+                Core.ServerOverride = srv.TrimEnd('/');
+            }
             // Test mode returns before any visual styles or windows are set up. Exit codes are 0
             // for success, 1 for a failed step and 2 for bad arguments.
             if (has("/test"))
@@ -19,14 +27,6 @@ namespace GxSetup
                 Core.TestRoot = val("/test");
                 if (string.IsNullOrEmpty(Core.TestRoot)) return 2;
                 Directory.CreateDirectory(Core.TestRoot);
-                string srv = val("/server");
-                if (srv != null)
-                {
-                    // A server override must point at a loopback address; any other value ends the
-                    // run with code 2, like a missing test folder.
-                    if (!srv.StartsWith("http://127.0.0.1:") && !srv.StartsWith("http://localhost:")) return 2;
-                    Core.ServerOverride = srv.TrimEnd('/');
-                }
                 StringBuilder log = new StringBuilder();
                 // Only the start (zero or less) and the end (100) of each progress report go into
                 // the log, so the result file keeps the outcome rather than every step.

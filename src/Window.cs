@@ -170,14 +170,14 @@ namespace GxSetup
                     "It is an independent tool made to help teachers with their day-to-day work, and is not an official product of LORSADEX (Welrenix Vidyalaya Samiti) or any other department or organisation.\r\n\r\n" +
                     "Your school's data (marks, students and records) stays on your own computer, encrypted. We do not collect or store it. " +
                     "Only licence details (school name, licence code and a computer identifier) are exchanged with our licence server to give and renew the licence.",
-                AutoSize = false, Size = new Size(690, 400), Location = new Point(20, 52)
+                AutoSize = false, Size = new Size(690, 344), Location = new Point(20, 52), Font = new Font("Segoe UI", 9.5f)
             });
-            LinkLabel web = new LinkLabel { Text = "vendor.example" + "   |   " + "support@vendor.example", AutoSize = true, Location = new Point(20, 340) };
+            LinkLabel web = new LinkLabel { Text = "vendor.example" + "   |   " + "support@vendor.example", AutoSize = true, Location = new Point(20, 402) };
             // Any error while opening the browser is ignored.
             web.LinkClicked += delegate { try { Process.Start("https://vendor.example"); } catch { } };
             about.Controls.Add(web);
             about.Controls.Add(new Label { Text = "Windows may show \"Windows protected your PC\" when you start this installer: press More info, then Run anyway (the installer is not signed yet).",
-                AutoSize = false, Size = new Size(690, 44), Location = new Point(20, 376), ForeColor = Color.FromArgb(91, 100, 120) });
+                AutoSize = false, Size = new Size(690, 44), Location = new Point(20, 428), ForeColor = Color.FromArgb(91, 100, 120) });
         }
 
         private static readonly Color Navy = Color.FromArgb(14, 31, 77), Gold = Color.FromArgb(246, 195, 67);
