@@ -10,16 +10,14 @@ namespace GxSetup.Tests
     /// <summary>The jobs as a user runs them: gx-setup.exe /test DIR ...</summary>
     public class JobTests : Scratch
     {
-        private static string B64(string s) { return Convert.ToBase64String(Encoding.UTF8.GetBytes(s)); }
-
+        // The second lease is well formed, a base64 JSON payload, a dot and a base64 64-byte
+        // signature, but the signature is not the vendor's.
         [Theory]
         [InlineData("{\"hello\": 1}", "ERROR This is not an activation file.")]
-        [InlineData("lease", "ERROR The licence is not genuine.")]
+        [InlineData("{\"lease\": \"eyJhcHAiOiJsb3JzYWRleCIsImRldmljZSI6IngifQ==.AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA==\", \"package_key\": \"AAAA\"}",
+            "ERROR The licence is not genuine.")]
         public void ActivationFileIsChecked(string content, string error)
         {
-            // A well formed lease: base64 JSON payload, a dot, a base64 64-byte signature that is not the vendor's.
-            if (content == "lease")
-                content = "{\"lease\": \"" + B64("{\"app\":\"lorsadex\",\"device\":\"x\"}") + "." + Convert.ToBase64String(new byte[64]) + "\", \"package_key\": \"" + Convert.ToBase64String(new byte[32]) + "\"}";
             string file = Path.Combine(Dir, "activation.json");
             File.WriteAllText(file, content);
             Assert.Equal(1, Setup(out string result, Dir, "/test", Dir, "/activation", file));
