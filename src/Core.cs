@@ -174,7 +174,7 @@ namespace GxSetup {
             try { resp = (HttpWebResponse)req.GetResponse(); }
             catch (WebException e) {
                 resp = e.Response as HttpWebResponse;
-                throw new UserError(resp == null ? "The download stopped. Check the internet and try again." : "The download was refused (" + (int)resp.StatusCode + "). Try again.");
+                using (resp) throw new UserError(resp == null ? "The download stopped. Check the internet and try again." : "The download was refused (" + (int)resp.StatusCode + "). Try again.");
             }
             long total = resp.ContentLength, got = 0;
             byte[] buf = new byte[64 * 1024];

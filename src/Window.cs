@@ -261,11 +261,11 @@ namespace GxSetup
                     }, out st);
                     if (st == 200)
                     {
+                        // The saved file holds "id|ticket", which is what CheckStatus splits. A
+                        // reply without an id or a failed write ends in the catch below as a
+                        // failure.
+                        File.WriteAllText(ReqFile(), rep["request_id"] + "|" + ticket);
                         ok = true;
-                        // The saved file holds "id|ticket", which is what CheckStatus splits. If
-                        // the write fails, StartPoll finds no file and returns without starting
-                        // the timer.
-                        try { File.WriteAllText(ReqFile(), rep["request_id"] + "|" + ticket); } catch { }
                         // Worker thread: controls and the WinForms timer are touched only through
                         // BeginInvoke.
                         this.BeginInvoke((Action)delegate { rqCheck.Enabled = true; StartPoll(); });
@@ -343,6 +343,8 @@ namespace GxSetup
                     }
                     else if (st == 200 && at == "pending") msg = auto ? null : "Not approved yet. Please check again later.";
                     else if (st == 200 && at == "rejected") { msg = "This request was not approved. Please contact support@vendor.example."; col = Color.Firebrick; done = true; }
+                    // A server error or a busy reply is not final: polling goes on.
+                    else if (st >= 500 || st == 429) { msg = auto ? null : "The licence server could not answer just now (error " + st + "). Please check again later."; col = Color.Firebrick; }
                     else { msg = "This request was not found. Please send a new request."; col = Color.Firebrick; done = true; }
                 }
                 catch (Exception ex) { msg = auto ? null : (ex is UserError ? ex.Message : "Something went wrong: " + ex.Message); col = Color.Firebrick; }

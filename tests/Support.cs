@@ -40,8 +40,7 @@ namespace GxSetup.Tests
 
         public StubServer()
         {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            int port = FreePort();
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
             server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "licence_server.py") + "\" " + port)
@@ -51,6 +50,12 @@ namespace GxSetup.Tests
             for (int i = 0; ; i++)
                 try { using (new TcpClient("127.0.0.1", port)) return; }
                 catch (SocketException) { if (i == 100) throw; Thread.Sleep(100); }
+        }
+
+        public static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0); l.Start();
+            try { return ((IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
         }
 
         public void Dispose() { server.Kill(); server.WaitForExit(); server.Dispose(); }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -89,14 +90,28 @@ namespace GxSetup.Tests
         }
 
         [Fact]
-        public void CheckOfAnUnknownRequestSaysNotFound()
+        public void CheckOfAnUnknownRequestSaysNotFoundButAnOutageIsNotFinal()
         {
             File.WriteAllText(ReqFile, "99|0123456789abcdef0123456789abcdef");
             Tab("3. Request a licence");
             Label msg = Get<Label>("rqMsg");
-            Get<Button>("rqCheck").PerformClick();
+            Button check = Get<Button>("rqCheck");
+            using (HttpListener busy = new HttpListener())
+            {
+                int port = StubServer.FreePort();
+                busy.Prefixes.Add("http://127.0.0.1:" + port + "/"); busy.Start();
+                busy.BeginGetContext(ar => { HttpListenerResponse r = busy.EndGetContext(ar).Response; r.StatusCode = 503; r.Close(); }, null);
+                Core.ServerOverride = "http://127.0.0.1:" + port;
+                check.PerformClick();
+                Until(() => msg.Text != "Checking...");
+                Assert.Equal("The licence server could not answer just now (error 503). Please check again later.", msg.Text);
+                Assert.NotNull(Get<System.Windows.Forms.Timer>("pollT"));
+            }
+            Core.ServerOverride = server.Url;
+            check.PerformClick();
             Until(() => msg.Text != "Checking...");
             Assert.Equal("This request was not found. Please send a new request.", msg.Text);
+            Assert.Null(Get<System.Windows.Forms.Timer>("pollT"));
         }
 
         [Fact]
