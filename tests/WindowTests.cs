@@ -98,10 +98,10 @@ namespace GxSetup.Tests
             Button check = Get<Button>("rqCheck");
             using (HttpListener busy = new HttpListener())
             {
-                int port = StubServer.FreePort();
-                busy.Prefixes.Add("http://127.0.0.1:" + port + "/"); busy.Start();
+                string url = "http://127.0.0.1:" + StubServer.FreePort();
+                busy.Prefixes.Add(url + "/"); busy.Start();
                 busy.BeginGetContext(ar => { HttpListenerResponse r = busy.EndGetContext(ar).Response; r.StatusCode = 503; r.Close(); }, null);
-                Core.ServerOverride = "http://127.0.0.1:" + port;
+                Core.ServerOverride = url;
                 check.PerformClick();
                 Until(() => msg.Text != "Checking...");
                 Assert.Equal("The licence server could not answer just now (error 503). Please check again later.", msg.Text);
