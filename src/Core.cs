@@ -23,9 +23,9 @@ namespace GxSetup {
             get { return ServerOverride ?? "https://licence-server.example"; }
         }
         public static string ProgramsRoot { get { return TestRoot == null ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs") : Path.Combine(TestRoot, "Programs"); } }
-        public static string InstallRoot { get { return Path.Combine(ProgramsRoot, "gx-results-lorsadex"); } }
+        public static string InstallRoot { get { return Path.Combine(ProgramsRoot, Config.InstallDir); } }
         public static string DataRoot { get { return TestRoot == null ? Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) : Path.Combine(TestRoot, "AppData"); } }
-        public static string SettingsFile { get { return Path.Combine(DataRoot, "galleRa Results LORSADEX by GarvodexX", "settings.json"); } }
+        public static string SettingsFile { get { return Path.Combine(DataRoot, Config.DataDir, "settings.json"); } }
         public static string Desktop { get { return TestRoot == null ? Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) : Path.Combine(TestRoot, "Desktop"); } }
         public static string StartMenu { get { return TestRoot == null ? Environment.GetFolderPath(Environment.SpecialFolder.Programs) : Path.Combine(TestRoot, "StartMenu"); } }
 
@@ -226,10 +226,10 @@ namespace GxSetup {
             return meta["version"] as string;
         }
         public static void WaitForAppClosed() {
-            string name = Path.GetFileNameWithoutExtension("galleRa results LORSADEX by Garvodex Pelvonor.exe");
+            string name = Path.GetFileNameWithoutExtension(Config.ExeName);
             // 120 tries × 500 ms gives the user about 60 seconds to close the app.
             for (int i = 0; i < 120; i++) if (Process.GetProcessesByName(name).Length == 0) return; else Thread.Sleep(500);
-            throw new UserError("Please close galleRa results LORSADEX by Garvodex Pelvonor first, then try again.");
+            throw new UserError("Please close " + Config.Title + " first, then try again.");
         }
         public static void InstallZip(string zip, string version, string self) {
             // Order matters. Build the new copy in ".new", check it, then swap it in only after
@@ -240,7 +240,7 @@ namespace GxSetup {
             if (Directory.Exists(stage)) Directory.Delete(stage, true);
             if (Directory.Exists(old)) Directory.Delete(old, true);
             System.IO.Compression.ZipFile.ExtractToDirectory(zip, stage);
-            if (!File.Exists(Path.Combine(stage, "galleRa results LORSADEX by Garvodex Pelvonor.exe"))) throw new UserError("The package does not contain the app.");
+            if (!File.Exists(Path.Combine(stage, Config.ExeName))) throw new UserError("The package does not contain the app.");
             // Puts a copy of this setup inside the install folder, because the uninstall entry
             // runs it from there.
             File.Copy(self, Path.Combine(stage, "gx-setup.exe"), true);
@@ -248,8 +248,8 @@ namespace GxSetup {
             Directory.Move(stage, dir);
             // Best effort. A leftover ".old" is removed on the next install.
             try { if (Directory.Exists(old)) Directory.Delete(old, true); } catch { }
-            Shortcut(Path.Combine(Desktop, "galleRa results LORSADEX.lnk"));
-            Shortcut(Path.Combine(StartMenu, "galleRa results LORSADEX.lnk"));
+            Shortcut(Path.Combine(Desktop, Config.ShortcutName + ".lnk"));
+            Shortcut(Path.Combine(StartMenu, Config.ShortcutName + ".lnk"));
             Register(version);
         }
         static void Shortcut(string lnkPath) {
@@ -258,20 +258,20 @@ namespace GxSetup {
             Type t = Type.GetTypeFromProgID("WScript.Shell"); object shell = Activator.CreateInstance(t);
             object lnk = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnkPath });
             Type lt = lnk.GetType();
-            string target = Path.Combine(InstallRoot, "galleRa results LORSADEX by Garvodex Pelvonor.exe");
+            string target = Path.Combine(InstallRoot, Config.ExeName);
             lt.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, lnk, new object[] { target });
             lt.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, lnk, new object[] { InstallRoot });
             // ",0" picks the first icon in the exe.
             lt.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, lnk, new object[] { target + ",0" });
-            lt.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, lnk, new object[] { "galleRa results LORSADEX by Garvodex Pelvonor" });
+            lt.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, lnk, new object[] { Config.Title });
             lt.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, lnk, null);
         }
 
-        static string UninstallReg { get { return @"Software\Microsoft\Windows\CurrentVersion\Uninstall\gx-results-lorsadex"; } }
+        static string UninstallReg { get { return @"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + Config.UninstallKey; } }
         static void Register(string version) {
             var entry = new Dictionary<string, object> {
-                { "DisplayName", "galleRa results LORSADEX by Garvodex Pelvonor" }, { "DisplayVersion", version }, { "Publisher", "Garvodex Pelvonor" },
-                { "InstallLocation", InstallRoot }, { "DisplayIcon", Path.Combine(InstallRoot, "galleRa results LORSADEX by Garvodex Pelvonor.exe") + ",0" },
+                { "DisplayName", Config.Title }, { "DisplayVersion", version }, { "Publisher", "Garvodex Pelvonor" },
+                { "InstallLocation", InstallRoot }, { "DisplayIcon", Path.Combine(InstallRoot, Config.ExeName) + ",0" },
                 { "UninstallString", "\"" + Path.Combine(InstallRoot, "gx-setup.exe") + "\" /uninstall" }
             };
             // In test mode the entry goes to a JSON file instead of the registry.
@@ -287,7 +287,7 @@ namespace GxSetup {
         public static void Uninstall() {
             WaitForAppClosed();
             if (Directory.Exists(InstallRoot)) Directory.Delete(InstallRoot, true);
-            foreach (string f in new[] { Path.Combine(Desktop, "galleRa results LORSADEX.lnk"), Path.Combine(StartMenu, "galleRa results LORSADEX.lnk") })
+            foreach (string f in new[] { Path.Combine(Desktop, Config.ShortcutName + ".lnk"), Path.Combine(StartMenu, Config.ShortcutName + ".lnk") })
                 if (File.Exists(f)) File.Delete(f);
             if (TestRoot != null) { string f = Path.Combine(TestRoot, "uninstall-entry.json"); if (File.Exists(f)) File.Delete(f); }
             else Registry.CurrentUser.DeleteSubKeyTree(UninstallReg, false);
@@ -346,8 +346,8 @@ namespace GxSetup {
                     string pkgPath = pkgFile;
                     // With no package given, this looks next to the activation file for a package
                     // named after the lease's "latest" version.
-                    if (pkgPath == null) { string guess = Path.Combine(Path.GetDirectoryName(activationFile), "galleRa-Results-LORSADEX-" + (p["latest"] as string) + ".pkg"); if (File.Exists(guess)) pkgPath = guess; }
-                    if (pkgPath == null || !File.Exists(pkgPath)) throw new UserError("Put the package file (galleRa-Results-LORSADEX-….pkg) next to the activation file on the pen drive.");
+                    if (pkgPath == null) { string guess = Path.Combine(Path.GetDirectoryName(activationFile), Config.PkgName + "-" + (p["latest"] as string) + ".pkg"); if (File.Exists(guess)) pkgPath = guess; }
+                    if (pkgPath == null || !File.Exists(pkgPath)) throw new UserError("Put the package file (" + Config.PkgName + "-….pkg) next to the activation file on the pen drive.");
                     step("Checking and unlocking…", -1);
                     string z = Path.Combine(work, "app.zip");
                     string version = Unlock(pkgPath, packageKey, Files(p), z);
