@@ -28,7 +28,7 @@ namespace GxSetup
         public Window(string mode)
         {
             this.mode = mode;
-            Text = (mode == "update" ? "Updating " : "Install ") + "galleRa results LORSADEX by Garvodex Pelvonor";
+            Text = (mode == "update" ? "Updating " : "Install ") + Config.Title;
             FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen; Font = new Font("Segoe UI", 10);
 
@@ -41,12 +41,12 @@ namespace GxSetup
 
             // header bar
             Panel head = new Panel { Dock = DockStyle.Top, Height = 74, BackColor = Navy };
-            head.Controls.Add(new Label { Text = "galleRa results LORSADEX by Garvodex Pelvonor", ForeColor = Color.White,
+            head.Controls.Add(new Label { Text = Config.Title, ForeColor = Color.White,
                 Font = new Font("Segoe UI", 16, FontStyle.Bold), AutoSize = true, Location = new Point(20, 8),
                 BackColor = Color.Transparent });
             head.Controls.Add(new Label
             {
-                Text = "by Garvodex Pelvonor" + "   |   " + "installer and licence request",
+                Text = "by Garvodex Pelvonor   |   installer and licence request",
                 ForeColor = Gold, AutoSize = true, Location = new Point(22, 44), BackColor = Color.Transparent
             });
 
@@ -60,7 +60,7 @@ namespace GxSetup
 
             // --- Install tab
             TabPage p = tabInstall; int yy = 16;
-            p.Controls.Add(new Label { Text = "Install galleRa results LORSADEX by Garvodex Pelvonor on this computer",
+            p.Controls.Add(new Label { Text = "Install " + Config.Title + " on this computer",
                 Font = new Font("Segoe UI", 12, FontStyle.Bold), AutoSize = true, Location = new Point(20, yy) });
             yy += 34;
             p.Controls.Add(new Label { Text = "1.  Type the licence code your school received.\r\n" +
@@ -153,26 +153,14 @@ namespace GxSetup
 
             // --- About tab
             TabPage about = tabAbout;
-            about.Controls.Add(new Label { Text = "galleRa results LORSADEX by Garvodex Pelvonor",
+            about.Controls.Add(new Label { Text = Config.Title,
                 Font = new Font("Segoe UI", 12, FontStyle.Bold), AutoSize = true, Location = new Point(20, 16) });
             about.Controls.Add(new Label
             {
-                Text = "galleRa Results for FENRIDEX by Garvodex Pelvonor\r\n\r\n" +
-                    "Marks, results and report cards for Lanrefen Welrenix Vidyalayas, as per the PAP guidelines (updated from time to time).\r\n\r\n" +
-                    "- Subject teachers enter marks and internal assessment class by class.\r\n" +
-                    "- Results, ranks and analysis for every class and exam.\r\n" +
-                    "- Report cards in the FENRIDEX formats, printed or saved as PDF.\r\n" +
-                    "- Attendance, ID cards, exam attendance sheets and exam timetables.\r\n" +
-                    "- Works offline; your data stays on your own computer, encrypted, with automatic backups.\r\n\r\n" +
-                    "The online version is available on request.\r\n\r\n" +
-                    "About this software\r\n" +
-                    "It is built strictly as per the PAP guidelines (updated from time to time) and tested by us before release. " +
-                    "It is an independent tool made to help teachers with their day-to-day work, and is not an official product of LORSADEX (Welrenix Vidyalaya Samiti) or any other department or organisation.\r\n\r\n" +
-                    "Your school's data (marks, students and records) stays on your own computer, encrypted. We do not collect or store it. " +
-                    "Only licence details (school name, licence code and a computer identifier) are exchanged with our licence server to give and renew the licence.",
+                Text = Config.About,
                 AutoSize = false, Size = new Size(690, 344), Location = new Point(20, 52), Font = new Font("Segoe UI", 9.5f)
             });
-            LinkLabel web = new LinkLabel { Text = "vendor.example" + "   |   " + "support@vendor.example", AutoSize = true, Location = new Point(20, 402) };
+            LinkLabel web = new LinkLabel { Text = "vendor.example   |   support@vendor.example", AutoSize = true, Location = new Point(20, 402) };
             // Any error while opening the browser is ignored.
             web.LinkClicked += delegate { try { Process.Start("https://vendor.example"); } catch { } };
             about.Controls.Add(web);
@@ -185,7 +173,7 @@ namespace GxSetup
         private void BuildSimple()
         {
             ClientSize = new Size(460, 130);
-            Controls.Add(new Label { Text = mode == "update" ? "Updating galleRa results LORSADEX by Garvodex Pelvonor" : "galleRa results LORSADEX by Garvodex Pelvonor", Font = new Font("Segoe UI", 13, FontStyle.Bold), AutoSize = true, Location = new Point(18, 14) });
+            Controls.Add(new Label { Text = mode == "update" ? "Updating " + Config.Title : Config.Title, Font = new Font("Segoe UI", 13, FontStyle.Bold), AutoSize = true, Location = new Point(18, 14) });
             bar.Location = new Point(18, 56); bar.Width = 422; bar.Height = 18; Controls.Add(bar);
             status.Location = new Point(18, 82); status.Size = new Size(422, 44); Controls.Add(status);
             // In update mode the work starts by itself as soon as the window is shown.
@@ -198,8 +186,7 @@ namespace GxSetup
         private System.Windows.Forms.Timer slide;
         private void LoadShots()
         {
-            caps = ("Dashboard and set-up checklist|" + "Classes and students|" + "Choosing a class, subject and exam|" + "Entering marks|" +
-                "Results and ranks|" + "Report cards|" + "ID cards|" + "Attendance").Split('|');
+            caps = Config.Captions.Split('|');
             System.Reflection.Assembly asm = System.Reflection.Assembly.GetExecutingAssembly();
             for (int i = 1; i <= 12; i++)
                 using (Stream s = asm.GetManifestResourceStream("shot" + i.ToString("00") + ".jpg"))
@@ -286,7 +273,7 @@ namespace GxSetup
             // The file is per user, under LocalApplicationData, and spaces are taken out of its
             // name.
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "GarvodexX-installer-request-" + "galleRa results LORSADEX".Replace(" ", "") + ".txt");
+                "GarvodexX-installer-request-" + Config.ShortcutName.Replace(" ", "") + ".txt");
         }
         private void StartPoll()
         {
@@ -399,7 +386,7 @@ namespace GxSetup
         {
             // After a successful install the button reads "Open app", so the next press starts the
             // installed program and closes this window.
-            if (done) { Process.Start(Path.Combine(Core.InstallRoot, "galleRa results LORSADEX by Garvodex Pelvonor.exe")); Close(); return; }
+            if (done) { Process.Start(Path.Combine(Core.InstallRoot, Config.ExeName)); Close(); return; }
             string code = Core.NormCode(codeBox.Text);
             // The code is required only for an online install. Update mode and an activation file
             // both skip this check.
@@ -419,14 +406,14 @@ namespace GxSetup
                         if (mode == "update")
                         {
                             status.Text = "Updated to version " + ver + ". Opening the app…";
-                            Process.Start(Path.Combine(Core.InstallRoot, "galleRa results LORSADEX by Garvodex Pelvonor.exe"));
+                            Process.Start(Path.Combine(Core.InstallRoot, Config.ExeName));
                             // Closing waits 1.5 s so the "Updated" line can be seen.
                             System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 1500 };
                             t.Tick += delegate { Close(); }; t.Start();
                         }
                         else
                         {
-                            status.Text = "Installed (version " + ver + "). There is a \"galleRa results LORSADEX\" icon on the Desktop.";
+                            status.Text = "Installed (version " + ver + "). There is a \"" + Config.ShortcutName + "\" icon on the Desktop.";
                             go.Text = "Open app"; go.Enabled = true;
                         }
                     });
@@ -443,8 +430,8 @@ namespace GxSetup
                         // ignored.
                         if (mode == "update")
                         {
-                            MessageBox.Show(this, msg + "\n\nThe app stays as it was.", "galleRa results LORSADEX by Garvodex Pelvonor");
-                            try { Process.Start(Path.Combine(Core.InstallRoot, "galleRa results LORSADEX by Garvodex Pelvonor.exe")); } catch { }
+                            MessageBox.Show(this, msg + "\n\nThe app stays as it was.", Config.Title);
+                            try { Process.Start(Path.Combine(Core.InstallRoot, Config.ExeName)); } catch { }
                             Close();
                         }
                     });
