@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Security.Principal; using System.Text; using System.Web.Script.Serialization; using System.Windows.Forms;
+using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Text; using System.Windows.Forms;
 
 namespace GxSetup
 {

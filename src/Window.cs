@@ -356,11 +356,11 @@ namespace GxSetup
         }
 
         // ---------------- install / update ----------------
-        private readonly System.Windows.Forms.TextBox codeBox = new System.Windows.Forms.TextBox();
-        private readonly System.Windows.Forms.Button go = new System.Windows.Forms.Button();
-        private readonly System.Windows.Forms.LinkLabel offline = new System.Windows.Forms.LinkLabel();
-        private readonly System.Windows.Forms.ProgressBar bar = new System.Windows.Forms.ProgressBar();
-        private readonly System.Windows.Forms.Label status = new System.Windows.Forms.Label();
+        private readonly TextBox codeBox = new TextBox();
+        private readonly Button go = new Button();
+        private readonly LinkLabel offline = new LinkLabel();
+        private readonly ProgressBar bar = new ProgressBar();
+        private readonly Label status = new Label();
 
         private void Say(string t, int pct)
         {
