@@ -94,7 +94,7 @@ namespace GxSetup
             count = new Label { Location = new Point(548, 412), Size = new Size(70, 26), TextAlign = ContentAlignment.MiddleRight };
             Button prev = new Button { Text = "<", Location = new Point(626, 408), Size = new Size(42, 30) };
             Button next = new Button { Text = ">", Location = new Point(674, 408), Size = new Size(42, 30) };
-            prev.Click += delegate { Show(cur - 1); }; next.Click += delegate { Show(cur + 1); };
+            prev.Click += delegate { ShowShot(cur - 1); }; next.Click += delegate { ShowShot(cur + 1); };
             tabLook.Controls.Add(pic); tabLook.Controls.Add(cap); tabLook.Controls.Add(count);
             tabLook.Controls.Add(prev); tabLook.Controls.Add(next);
             tabLook.Controls.Add(new Label
@@ -106,10 +106,10 @@ namespace GxSetup
             if (shots.Count == 0) tabs.TabPages.Remove(tabLook);
             else
             {
-                Show(0);
+                ShowShot(0);
                 slide = new System.Windows.Forms.Timer { Interval = 4000 };
                 // The slideshow moves on only while its tab is showing.
-                slide.Tick += delegate { if (tabs.SelectedTab == tabLook) Show(cur + 1); };
+                slide.Tick += delegate { if (tabs.SelectedTab == tabLook) ShowShot(cur + 1); };
                 slide.Start();
             }
 
@@ -201,12 +201,12 @@ namespace GxSetup
                     shots.Add(Image.FromStream(ms));
                 }
         }
-        private void Show(int i)
+        private void ShowShot(int i)
         {
             if (shots.Count == 0) return;
             // C# % keeps the sign of the left operand, so the count is added back before the
-            // second %. This makes the index wrap both ways: with 8 shots, Show(-1) gives ((-1 %
-            // 8) + 8) % 8 = 7, and Show(8) gives 0.
+            // second %. This makes the index wrap both ways: with 8 shots, ShowShot(-1) gives ((-1 %
+            // 8) + 8) % 8 = 7, and ShowShot(8) gives 0.
             cur = ((i % shots.Count) + shots.Count) % shots.Count;
             // There can be up to 12 shots but only 8 captions, so any shot past the caption list
             // gets an empty caption instead of an index error.
@@ -258,7 +258,7 @@ namespace GxSetup
                         this.BeginInvoke((Action)delegate { rqCheck.Enabled = true; StartPoll(); });
                         msg = "Request sent" + (rep.TryGetValue("request_id", out object rid) ? " (number " + rid + ")" : "") + ". Keep this program open: when we approve it, your licence code is filled in by itself, and you only press Install. You can also press Check status. (You can close this program and come back later.)";
                     }
-                    else msg = "The request was not accepted: " + (rep.TryGetValue("error", out object err2) ? err2 : "error " + st);
+                    else msg = "The request was not accepted: " + (rep.TryGetValue("error", out object reason) ? reason : "error " + st);
                 }
                 catch (Exception ex) { msg = ex is UserError ? ex.Message : "Something went wrong: " + ex.Message; }
                 // Send is turned back on only after a failure, so a successful request cannot be
@@ -313,8 +313,8 @@ namespace GxSetup
                         new Dictionary<string, object> { { "id", p[0] }, { "ticket", p[1] } }, out st);
                     // If the reply has no status, the value is "" and the request is treated as
                     // not found.
-                    string at = rep.TryGetValue("status", out object ns) ? Convert.ToString(ns) : "";
-                    if (st == 200 && at == "approved")
+                    string answer = rep.TryGetValue("status", out object value) ? Convert.ToString(value) : "";
+                    if (st == 200 && answer == "approved")
                     {
                         code = rep.TryGetValue("code", out object c) ? Convert.ToString(c) : null;
                         if (code != null)
@@ -328,8 +328,8 @@ namespace GxSetup
                         }
                         else { msg = "Approved, and the code was already collected earlier. Type the code you received on the first tab."; col = Color.FromArgb(21, 128, 61); done = true; }
                     }
-                    else if (st == 200 && at == "pending") msg = auto ? null : "Not approved yet. Please check again later.";
-                    else if (st == 200 && at == "rejected") { msg = "This request was not approved. Please contact support@vendor.example."; col = Color.Firebrick; done = true; }
+                    else if (st == 200 && answer == "pending") msg = auto ? null : "Not approved yet. Please check again later.";
+                    else if (st == 200 && answer == "rejected") { msg = "This request was not approved. Please contact support@vendor.example."; col = Color.Firebrick; done = true; }
                     // A server error or a busy reply is not final: polling goes on.
                     else if (st >= 500 || st == 429) { msg = auto ? null : "The licence server could not answer just now (error " + st + "). Please check again later."; col = Color.Firebrick; }
                     else { msg = "This request was not found. Please send a new request."; col = Color.Firebrick; done = true; }
@@ -380,13 +380,13 @@ namespace GxSetup
                 if (f.ShowDialog(this) == DialogResult.OK) Start(f.FileName);
         }
 
-        private bool done;
+        private bool installed;
 
         private void Start(string activationFile)
         {
             // After a successful install the button reads "Open app", so the next press starts the
             // installed program and closes this window.
-            if (done) { Process.Start(Path.Combine(Core.InstallRoot, Config.ExeName)); Close(); return; }
+            if (installed) { Process.Start(Path.Combine(Core.InstallRoot, Config.ExeName)); Close(); return; }
             string code = Core.NormCode(codeBox.Text);
             // The code is required only for an online install. Update mode and an activation file
             // both skip this check.
@@ -402,7 +402,7 @@ namespace GxSetup
                     string ver = mode == "update" ? Core.Update(Say) : Core.Run(code, activationFile, null, Say);
                     BeginInvoke((Action)delegate
                     {
-                        bar.Style = ProgressBarStyle.Continuous; bar.Value = 100; done = true;
+                        bar.Style = ProgressBarStyle.Continuous; bar.Value = 100; installed = true;
                         if (mode == "update")
                         {
                             status.Text = "Updated to version " + ver + ". Opening the app…";
