@@ -8,6 +8,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Web.Script.Serialization;
 using Microsoft.Win32;
 
 namespace GxSetup {
@@ -32,7 +33,7 @@ namespace GxSetup {
         /// <summary>
         /// Removes the serializer's default length limit so large JSON is not rejected.
         /// </summary>
-        public static readonly System.Web.Script.Serialization.JavaScriptSerializer Json = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+        public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
         /// <summary>
         /// Local date, compared as text elsewhere.
