@@ -256,7 +256,7 @@ namespace GxSetup
                         // Worker thread: controls and the WinForms timer are touched only through
                         // BeginInvoke.
                         this.BeginInvoke((Action)delegate { rqCheck.Enabled = true; StartPoll(); });
-                        msg = "Request sent" + (rep.TryGetValue("request_id", out object rid) ? " (number " + rid + ")" : "") + ". Keep this program open: when we approve it, your licence code is filled in by itself, and you only press Install. You can also press Check status. (You can close this program and come back later.)";
+                        msg = "Request sent (number " + rep["request_id"] + "). Keep this program open: when we approve it, your licence code is filled in by itself, and you only press Install. You can also press Check status. (You can close this program and come back later.)";
                     }
                     else msg = "The request was not accepted: " + (rep.TryGetValue("error", out object reason) ? reason : "error " + st);
                 }
@@ -312,7 +312,7 @@ namespace GxSetup
                     Dictionary<string, object> rep = Core.Post("/request/status",
                         new Dictionary<string, object> { { "id", p[0] }, { "ticket", p[1] } }, out st);
                     // If the reply has no status, the value is "" and the request is treated as
-                    // not found.
+                    // not found, unless the server answered with a 5xx or 429 error.
                     string answer = rep.TryGetValue("status", out object value) ? Convert.ToString(value) : "";
                     if (st == 200 && answer == "approved")
                     {
